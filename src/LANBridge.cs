@@ -65,7 +65,7 @@ class LANBridge:Form{
  /// Drops inherited permissions and grants full control only to the current user and SYSTEM
  /// (S-1-5-18); failure is ignored.
  /// </summary>
- void ProtectDirectory(){Run("icacls.exe","\""+home+"\" /inheritance:r /grant:r \""+System.Security.Principal.WindowsIdentity.GetCurrent().Name+":(OI)(CI)F\" \"*S-1-5-18:(OI)(CI)F\"",null,false);}
+ void ProtectDirectory(){Run("icacls.exe","\""+home+"\" /inheritance:r /grant:r \""+System.Security.Principal.WindowsIdentity.GetCurrent().Name+":(OI)(CI)F\" \"*S-1-5-18:(OI)(CI)F\"",null,true);}
  /// <summary>
  /// Both output streams are read asynchronously before stdin is written, so a child filling a pipe
  /// buffer cannot deadlock the wait. Stdin is always closed, so a child reading it sees end of
@@ -148,9 +148,9 @@ class LANBridge:Form{
   // state.
   var state=Api("/state",active?(object)new{services=services}:null,(string)account["token"]);
   UI(delegate{address.Text="Ваш IP: "+account["ip"]+"  ·  "+state["room"]+(active?"  ·  туннель включён":"  ·  туннель выключен");members.Items.Clear();
-   foreach(Dictionary<string,object> device in (object[])state["devices"]){string st=(bool)device["online"]?"Клиент активен":"Не в сети";
+   foreach(Dictionary<string,object> device in (System.Collections.IList)state["devices"]){string st=(bool)device["online"]?"Клиент активен":"Не в сети";
     members.Items.Add(new ListViewItem(new string[]{(string)device["name"],(string)device["ip"],st,"—"}));
-    foreach(Dictionary<string,object> s in (object[])device["services"])members.Items.Add(new ListViewItem(new string[]{" ↳ "+s["name"],device["ip"]+":"+s["port"],st,(string)s["protocol"]}));}});}
+    foreach(Dictionary<string,object> s in (System.Collections.IList)device["services"])members.Items.Add(new ListViewItem(new string[]{" ↳ "+s["name"],device["ip"]+":"+s["port"],st,(string)s["protocol"]}));}});}
  /// <summary>
  /// Manual checks report every outcome; hourly and startup checks fail silently.
  /// </summary>
