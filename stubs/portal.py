@@ -10,7 +10,7 @@ room, invites = sys.argv[1], set(sys.argv[2:])
 prefix = '10.77.0.'  # .1 is the server
 wg = lambda *args, given=None: subprocess.run(('wg',) + args, input=given, capture_output=True, text=True, check=True).stdout.strip()
 server_key = wg('pubkey', given=wg('genkey') + '\n')
-devices = {}  # token -> {name, ip, public_key, services, seen}
+devices = {}  # token -> {name, ip, services, seen}
 
 
 class Portal(BaseHTTPRequestHandler):
@@ -56,7 +56,7 @@ class Portal(BaseHTTPRequestHandler):
                 return self.answer(409, {'error': 'В комнате нет свободных адресов'})
             invites.remove(data['invite'])
             token = secrets.token_urlsafe(24)
-            devices[token] = {'name': data.get('name', ''), 'ip': free[0], 'public_key': data.get('public_key'), 'services': [], 'seen': 0}
+            devices[token] = {'name': data.get('name', ''), 'ip': free[0], 'services': [], 'seen': 0}
             self.answer(200, {'token': token, 'ip': free[0], 'subnet': prefix + '0/24', 'server_key': server_key,
                               'endpoint': 'portal.lanroom.example:51820'})
             return
