@@ -40,10 +40,10 @@ class LANBridge:Form{
   serviceName.SetBounds(32,478,280,28);serviceName.Text="Игровой сервер";port.SetBounds(324,478,95,28);port.Text="27015";
   Controls.Add(serviceName);Controls.Add(port);var pub=ButtonAt("Опубликовать TCP/UDP",431,476,225);pub.Click+=async(s,e)=>{
    // Publishing replaces the list, so exactly one port is published, as a TCP and a UDP entry.
-   int p;if(!int.TryParse(port.Text,out p)||p<1||p>65535){MessageBox.Show("Порт: 1–65535");return;}string n=serviceName.Text.Trim();services.Clear();
-   foreach(string prot in new string[]{"tcp","udp"})services.Add(new Dictionary<string,object>{{"name",n},{"port",p},{"protocol",prot}});
+   int p;if(!int.TryParse(port.Text,out p)||p<1||p>65535){MessageBox.Show("Порт: 1–65535");return;}string n=serviceName.Text.Trim();var list=new List<Dictionary<string,object>>();
+   foreach(string prot in new string[]{"tcp","udp"})list.Add(new Dictionary<string,object>{{"name",n},{"port",p},{"protocol",prot}});services=list;
    SaveServices();await Work(RefreshState);};
-  var remove=ButtonAt("Убрать",666,476,145);remove.Click+=async(s,e)=>{services.Clear();SaveServices();await Work(RefreshState);};
+  var remove=ButtonAt("Убрать",666,476,145);remove.Click+=async(s,e)=>{services=new List<Dictionary<string,object>>();SaveServices();await Work(RefreshState);};
   status.SetBounds(32,524,780,48);status.Text="Приглашение выдаёт администратор на portal.lanroom.example. Двойной щелчок копирует адрес.";Controls.Add(status);
   // Polls every 15 s, skipped while busy or before joining.
   timer.Interval=15000;timer.Tick+=async(s,e)=>{if(!busy&&account!=null)await Work(RefreshState);};timer.Start();

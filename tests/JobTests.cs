@@ -19,7 +19,10 @@ public class JobTests{
    w.Join();w.Click("Опубликовать TCP/UDP");data=w.Data;}
   using(var w=new Window(data)){Assert.Equal("Ваш IP: 10.77.0.2  ·  Своя сеть  ·  туннель выключен",w.Address);Assert.Equal(new[]{Me},w.Rows);
    Assert.Equal(2,w.Field<List<Dictionary<string,object>>>("services").Count);}
-  Assert.Equal(2,portal.Requests.Split('\n').Count(l=>l.Contains("GET /downloads/latest.json")));}}
+  Assert.Equal(2,portal.Requests.Split('\n').Count(l=>l.Contains("GET /downloads/latest.json")));}
+  // A failing icacls.exe, run from the current folder, is ignored.
+  string bin=Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"lanbridge-"+Guid.NewGuid())).FullName;Process.Start("ln","-s /bin/false "+bin+"/icacls.exe").WaitForExit();
+  using(var w=new Window(dir:bin))Assert.Equal("Вы ещё не подключены",w.Address);}
  [Fact] public void JoinSavesProfileAndConnects(){using(new Portal())using(var w=new Window()){w.Join();
   Assert.Equal("Ваш IP: 10.77.0.2  ·  Своя сеть  ·  туннель выключен",w.Address);Assert.Equal(new[]{Me},w.Rows);
   var account=w.Profile<Dictionary<string,object>>("account.dat");Assert.Equal("PC-1",account["name"]);Assert.Equal(44,((string)account["private_key"]).Length);

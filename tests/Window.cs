@@ -41,8 +41,8 @@ class Window:IDisposable{
  static Window(){Environment.SetEnvironmentVariable("PATH",Stubs+":"+Environment.GetEnvironmentVariable("PATH"));}
  static void StartHost(){var ready=new ManualResetEventSlim();
   var thread=new Thread(()=>{host=new Control();host.Handle.ToString();ready.Set();Application.Run();}){IsBackground=true};thread.SetApartmentState(ApartmentState.STA);thread.Start();ready.Wait();}
- public Window(string data=null){Data=data??Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"lanbridge-"+Guid.NewGuid())).FullName;Home=Path.Combine(Data,"LANBridge");
-  Environment.SetEnvironmentVariable("XDG_DATA_HOME",Data);Directory.SetCurrentDirectory(Stubs);var shown=new ManualResetEventSlim();if(host==null)StartHost();
+ public Window(string data=null,string dir=null){Data=data??Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"lanbridge-"+Guid.NewGuid())).FullName;Home=Path.Combine(Data,"LANBridge");
+  Environment.SetEnvironmentVariable("XDG_DATA_HOME",Data);Directory.SetCurrentDirectory(dir??Stubs);var shown=new ManualResetEventSlim();if(host==null)StartHost();
   host.Invoke((Action)delegate{Form=new LANBridge();Form.Shown+=delegate{shown.Set();};Form.Show();});
   Assert.True(shown.Wait(30000));Idle();}
  public T On<T>(Func<T> f){return (T)Form.Invoke(f);}
@@ -55,7 +55,9 @@ class Window:IDisposable{
  /// <summary>Closes the open message box with the given result and returns its text.</summary>
  public string Answer(DialogResult result){Form box=null;for(int i=0;i<300&&box==null;i++){Thread.Sleep(100);box=On(()=>Application.OpenForms.Cast<Form>().FirstOrDefault(f=>f!=Form));}
   Assert.NotNull(box);string text=On(()=>(string)box.GetType().GetField("msgbox_text",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(box));
-  On(()=>box.DialogResult=result);Idle();return text;}
+  On(()=>box.DialogResult=result);
+  // The caller goes on, and may start an action, only once the box has closed.
+  for(int i=0;i<100&&On(()=>Application.OpenForms.Count>1);i++)Thread.Sleep(50);Idle();return text;}
  public string Status{get{return On(()=>Field<Label>("status").Text);}}
  public string Address{get{return On(()=>Field<Label>("address").Text);}}
  public string[] Rows{get{return On(()=>Field<ListView>("members").Items.Cast<ListViewItem>().Select(r=>string.Join("|",r.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s=>s.Text))).ToArray());}}
