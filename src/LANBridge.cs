@@ -24,7 +24,7 @@ class LANBridge:Form{
  public LANBridge(){Text="LANBridge · сеть для своих";Size=new Size(860,650);MinimumSize=new Size(860,650);
   StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(20,10,15);ForeColor=Color.White;
   Font=new Font("Segoe UI",10);AutoScaleMode=AutoScaleMode.Dpi;Directory.CreateDirectory(home);ProtectDirectory();
-  Label title=new Label{Text="LANBridge",Font=new Font("Segoe UI",28,FontStyle.Bold),Location=new Point(28,18),AutoSize=true};Controls.Add(title);
+  Controls.Add(new Label{Text="LANBridge",Font=new Font("Segoe UI",28,FontStyle.Bold),Location=new Point(28,18),AutoSize=true});
   Controls.Add(new Label{Text="Общая сеть. Ваши компьютеры. Ваши сервисы.",Location=new Point(32,78),AutoSize=true,ForeColor=Color.Silver});
   Controls.Add(new Label{Text="Имя компьютера",Location=new Point(32,100),AutoSize=true,ForeColor=Color.Silver});
   Controls.Add(new Label{Text="Одноразовое приглашение",Location=new Point(254,100),AutoSize=true,ForeColor=Color.Silver});
@@ -146,7 +146,7 @@ class LANBridge:Form{
  void RefreshState(){if(account==null)return;bool active=false;try{using(var service=new ServiceController("WireGuardTunnel$LANBridge"))active=service.Status==ServiceControllerStatus.Running;}catch{}
   // Published services are POSTed only while the tunnel runs; otherwise a plain GET fetches the
   // state.
-  var state=Api("/state",active?(object)new{services=services}:null,(string)account["token"]);
+  var state=Api("/state",active?new{services=services}:null,(string)account["token"]);
   UI(delegate{address.Text="Ваш IP: "+account["ip"]+"  ·  "+state["room"]+(active?"  ·  туннель включён":"  ·  туннель выключен");members.Items.Clear();
    foreach(Dictionary<string,object> device in (System.Collections.IList)state["devices"]){string st=(bool)device["online"]?"Клиент активен":"Не в сети";
     members.Items.Add(new ListViewItem(new string[]{(string)device["name"],(string)device["ip"],st,"—"}));
