@@ -155,7 +155,7 @@ class LANBridge:Form{
  /// Manual checks report every outcome; hourly and startup checks fail silently.
  /// </summary>
  async System.Threading.Tasks.Task Update(bool manual){if(updateBusy)return;updateBusy=true;try{
-   var info=await System.Threading.Tasks.Task.Run(delegate{using(var client=new WebClient())return json.Deserialize<Dictionary<string,object>>(client.DownloadString("https://portal.lanroom.example/downloads/latest.json"));});
+   var info=await System.Threading.Tasks.Task.Run(delegate{using(var client=new WebClient())return json.Deserialize<Dictionary<string,object>>(client.DownloadString(Origin+"/downloads/latest.json"));});
    // The signature covers the raw payload bytes, checked before parsing, so version and sha256
    // come only from signed data.
    byte[] payload=Convert.FromBase64String((string)info["payload"]);
@@ -167,7 +167,7 @@ class LANBridge:Form{
    // Exactly three numeric parts, since the version goes into a file path and a URL.
    if(!System.Text.RegularExpressions.Regex.IsMatch(version,"^\\d+\\.\\d+\\.\\d+$"))throw new Exception("Неверная версия");
    string next=Path.Combine(home,"LANBridge-"+version+".exe");await System.Threading.Tasks.Task.Run(delegate{
-     using(var client=new WebClient())client.DownloadFile("https://portal.lanroom.example/downloads/LANBridge-"+version+".exe",next);
+     using(var client=new WebClient())client.DownloadFile(Origin+"/downloads/LANBridge-"+version+".exe",next);
      // Hex is lowercased without dashes, e.g. bytes AB 0F give "ab0f"; a mismatch deletes the
      // download.
      using(var sha=SHA256.Create()){string actual=BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(next))).Replace("-","").ToLowerInvariant();
